@@ -61,7 +61,7 @@ public static class VersionedWrites
 
             if (result.MatchedCount == 1L)
             {
-                return SaveOutcome.Saved;
+                return SaveOutcome.Updated;
             }
         }
         catch
@@ -79,7 +79,7 @@ public static class VersionedWrites
 
         // Matched nothing but still present means another write moved the version on; absent means
         // there is nothing to save over.
-        return await Exists(collection, identity, cancellationToken).ConfigureAwait(false) ? SaveOutcome.Conflict : SaveOutcome.Missing;
+        return await Exists(collection, identity, cancellationToken).ConfigureAwait(false) ? SaveOutcome.VersionConflict : SaveOutcome.NotFound;
     }
 
     /// <summary>
@@ -98,12 +98,12 @@ public static class VersionedWrites
 
         if (result.DeletedCount == 1L)
         {
-            return SaveOutcome.Saved;
+            return SaveOutcome.Updated;
         }
 
-        // Nothing deleted and nothing there counts as done, so deleting twice reports Saved both
+        // Nothing deleted and nothing there counts as done, so deleting twice reports Updated both
         // times; a conflict is reported only while the document remains.
-        return await Exists(collection, identity, cancellationToken).ConfigureAwait(false) ? SaveOutcome.Conflict : SaveOutcome.Saved;
+        return await Exists(collection, identity, cancellationToken).ConfigureAwait(false) ? SaveOutcome.VersionConflict : SaveOutcome.Updated;
     }
 
     /// <returns>The stored version, or <see langword="null"/> when there is nothing under the identity.</returns>

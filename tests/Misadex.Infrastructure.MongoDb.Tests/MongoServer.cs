@@ -18,10 +18,7 @@ public sealed class MongoServer : IDisposable
 
     public MongoServer()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = FreePort();
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "stubs", "mongod.py")))
         {
@@ -38,6 +35,16 @@ public sealed class MongoServer : IDisposable
     }
 
     public string ConnectionString { get; }
+
+    /// <summary>A loopback port nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        return port;
+    }
 
     /// <summary>A host as a caller builds it, on a database of its own.</summary>
     public IHost Host(Logged? logged = null, params (string Key, string Value)[] settings)

@@ -40,8 +40,8 @@ def document_at(data, at):
     return bson.decode(data[at:at + size], codec_options=CODEC), at + size
 
 
-def cursor(db, name, documents, batch='firstBatch'):
-    return {'cursor': {batch: list(documents), 'id': Int64(0), 'ns': f'{db}.{name}'}, 'ok': 1.0}
+def cursor(db, name, documents):
+    return {'cursor': {'firstBatch': list(documents), 'id': Int64(0), 'ns': f'{db}.{name}'}, 'ok': 1.0}
 
 
 def hello(command):

@@ -18,7 +18,7 @@ from bson.int64 import Int64
 from bson.binary import UuidRepresentation
 
 OP_REPLY, OP_QUERY, OP_MSG = 1, 2004, 2013
-CODEC = CodecOptions(uuid_representation=UuidRepresentation.STANDARD)
+CODEC = CodecOptions(uuid_representation=UuidRepresentation.UNSPECIFIED)
 DUPLICATE_KEY = 11000
 
 client = mongomock.MongoClient()

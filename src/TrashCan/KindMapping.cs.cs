@@ -296,7 +296,7 @@ internal sealed class KindMapping
         BsonDateTime instant => instant.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture),
         BsonBoolean flag => flag.Value ? "true" : "false",
         BsonBinaryData { SubType: BsonBinarySubType.UuidStandard } id => id.ToGuid().ToString(),
-        BsonBinaryData { SubType: BsonBinarySubType.UuidLegacy } id => id.ToGuid(GuidRepresentation.PythonLegacy).ToString(),
+        BsonBinaryData { SubType: BsonBinarySubType.UuidLegacy } id => id.ToGuid(GuidRepresentation.CSharpLegacy).ToString(),
         BsonBinaryData bytes => Convert.ToBase64String(bytes.Bytes),
         _ => BsonTypeMapper.MapToDotNetValue(value) is IConvertible convertible and not BsonValue
             ? convertible.ToString(CultureInfo.InvariantCulture)

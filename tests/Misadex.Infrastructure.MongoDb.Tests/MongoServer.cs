@@ -133,4 +133,6 @@ public sealed class Account
     public string Name { get; set; } = "";
 
     public DateOnly Day { get; set; }
+
+    public Guid Key { get; set; }
 }

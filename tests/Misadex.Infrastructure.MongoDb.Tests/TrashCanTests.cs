@@ -132,12 +132,14 @@ public sealed class TrashCanTests(MongoServer server)
     {
         using var host = server.Host();
         var trashCan = host.Services.GetRequiredService<ITrashCanStore>();
+        var key = Guid.NewGuid();
         await host.Services.GetRequiredService<IMongoDatabase>().GetCollection<BsonDocument>("Accounts").InsertOneAsync(new BsonDocument
         {
             { "_id", "a" },
             { "n", "Ada" },
             { "Day", new BsonDateTime(new DateTime(2026, 3, 4, 0, 0, 0, DateTimeKind.Utc)) },
             { "legacy", "secret" },
+            { "Key", new BsonBinaryData(key, GuidRepresentation.CSharpLegacy) },
         });
         await trashCan.MoveAsync(Move(typeof(Account), "a"));
 
@@ -148,6 +150,7 @@ public sealed class TrashCanTests(MongoServer server)
         Assert.Contains(new DeletedField("Name", "Ada"), document.Fields);
         Assert.Equal(new DateOnly(2026, 3, 4), document.Fields.Single(each => each.Path == "Day").DateOnly);
         Assert.Contains(new DeletedField("legacy", null, Hidden: true), document.Fields);
+        Assert.Contains(new DeletedField("Key", key.ToString()), document.Fields);
     }
 
     [Fact]

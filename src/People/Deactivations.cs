@@ -82,10 +82,10 @@ internal sealed class MongoDbDeactivationStore : IDeactivationStore
         return new BsonDocument
         {
             { PersonElement, deactivation.Person.Value },
-            { NameElement, deactivation.Name is null ? (BsonValue)BsonNull.Value : new BsonString(deactivation.Name) },
+            { NameElement, deactivation.Name is null ? BsonNull.Value : new BsonString(deactivation.Name) },
             { DeactivatedByElement, deactivation.DeactivatedBy.Value },
             { DeactivatedAtElement, new BsonDateTime(deactivation.DeactivatedAt.UtcDateTime) },
-            { DeactivatedByNameElement, deactivation.DeactivatedByName is null ? (BsonValue)BsonNull.Value : new BsonString(deactivation.DeactivatedByName) },
+            { DeactivatedByNameElement, deactivation.DeactivatedByName is null ? BsonNull.Value : new BsonString(deactivation.DeactivatedByName) },
         };
     }
 

@@ -269,10 +269,10 @@ internal sealed class KindMapping
                     break;
                 }
             // A timestamp stored for a member declared as a day is shown as that day.
-            case BsonDateTime when IsDay(type):
+            case BsonDateTime day when IsDay(type):
                 // The timestamp is taken as UTC before being cut to the day, so the day shown does
                 // not shift with the server's time zone.
-                fields.Add(new(path, Written(value), DateOnly: DateOnly.FromDateTime(((BsonDateTime)value).ToUniversalTime())));
+                fields.Add(new(path, Written(value), DateOnly: DateOnly.FromDateTime(day.ToUniversalTime())));
                 break;
             // A BsonDateTime outside the range DateTime can hold fails IsValidDateTime and falls
             // through to the text-only default case.

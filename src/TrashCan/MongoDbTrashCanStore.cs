@@ -486,7 +486,7 @@ internal sealed class MongoDbTrashCanStore :
 
         // Deleting here is a side effect of reading. A stray entry younger than StrayCopyAge stays
         // stored but hidden.
-        if (_time.GetUtcNow() - ((BsonValue)full["DeletedAt"]).ToUniversalTime()
+        if (_time.GetUtcNow() - full["DeletedAt"].ToUniversalTime()
             > _options.StrayCopyAge)
             await _entries.DeleteOneAsync(ById(entryId), ct);
 

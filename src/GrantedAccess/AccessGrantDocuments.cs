@@ -51,9 +51,7 @@ internal static class AccessGrantDocuments
 
     internal static BsonDocument ToDocument(GrantedAccessSettings settings)
     {
-        // The parameter name passed is the settings id string, so that is the name the exception
-        // reports.
-        ArgumentNullException.ThrowIfNull(settings, SettingsId);
+        ArgumentNullException.ThrowIfNull(settings);
         return new BsonDocument
         {
             { PersonElement, SettingsId },

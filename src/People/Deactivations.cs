@@ -55,11 +55,7 @@ internal sealed class MongoDbDeactivationStore : IDeactivationStore
     {
         var collected = await _deactivations.Find(FilterDefinition<BsonDocument>.Empty).ToListAsync(ct);
 
-        var deactivations = new List<Deactivation>();
-
-        deactivations.AddRange(collected.Select(FromDocument));
-
-        return deactivations;
+        return collected.Select(FromDocument).ToList();
     }
 
     public Task SaveAsync(Deactivation deactivation, CancellationToken ct = default)

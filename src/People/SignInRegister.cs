@@ -62,11 +62,7 @@ internal sealed class MongoDbSignInRegister : ISignInRegister
     {
         var collected = await _people.Find(FilterDefinition<BsonDocument>.Empty).ToListAsync(ct);
 
-        var people = new List<RegisteredPerson>();
-
-        people.AddRange(collected.Select(FromDocument));
-
-        return people;
+        return collected.Select(FromDocument).ToList();
     }
 
     public async Task<RegisteredPerson?> ReadAsync(UserIdentity identity, CancellationToken ct = default)

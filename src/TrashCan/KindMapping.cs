@@ -216,7 +216,7 @@ internal sealed class KindMapping
         var type = ActualType(declared, document);
         // A dictionary is a document whose elements are named for its keys: its value's type says what every
         // element's value is, and the names say nothing either way.
-        if (DictionaryValueOf(type) is (var valueType, _))
+        if (DictionaryValueOf(type) is { } valueType)
         {
             foreach (var element in document)
             {
@@ -340,7 +340,7 @@ internal sealed class KindMapping
         }
     }
 
-    private static (Type Value, bool Static)? DictionaryValueOf(Type? type)
+    private static Type? DictionaryValueOf(Type? type)
     {
         // The type itself is checked alongside its interfaces, because a declared IDictionary<,>
         // does not list itself among its own interfaces.
@@ -350,8 +350,7 @@ internal sealed class KindMapping
         {
             return null;
         }
-        // The second flag is always true and is not read by the caller.
-        return (dictionary.GetGenericArguments()[1], true);
+        return dictionary.GetGenericArguments()[1];
     }
 
     /// <summary>

@@ -17,7 +17,6 @@ namespace Misadex.Infrastructure.MongoDb.TrashCan;
 /// </summary>
 internal sealed class KindMapping
 {
-    private readonly BsonClassMap? _classMap;
     private readonly BsonMemberMap _idMap;
 
     /// <exception cref="InvalidOperationException">The kind's stored type has no identifier in its mapping.</exception>
@@ -25,12 +24,12 @@ internal sealed class KindMapping
     {
         Kind = kind;
         Collection = database.GetCollection<BsonDocument>(kind.StoredIn);
-        _classMap = BsonClassMap.LookupClassMap(kind.RecordType);
-        _idMap = _classMap.IdMemberMap
+        var classMap = BsonClassMap.LookupClassMap(kind.RecordType);
+        _idMap = classMap.IdMemberMap
             ?? throw new InvalidOperationException(
                 $"The trash can's kind '{kind.Name}' has no id in its MongoDB mapping.");
         VersionElement = typeof(IVersioned).IsAssignableFrom(kind.RecordType)
-            ? _classMap.AllMemberMaps.FirstOrDefault(member => member.MemberName == nameof(IVersioned.Version))?.ElementName
+            ? classMap.AllMemberMaps.FirstOrDefault(member => member.MemberName == nameof(IVersioned.Version))?.ElementName
             : null;
     }
 

@@ -215,13 +215,13 @@ internal sealed class AuditIndexesService : Microsoft.Extensions.Hosting.IHosted
     private readonly Func<IServiceProvider, IMongoDatabase> _database;
     private readonly IServiceProvider _services;
     private readonly Microsoft.Extensions.Options.IOptions<MongoDbAuditOptions> _options;
-    private readonly Microsoft.Extensions.Logging.ILogger<AuditIndexesService> _logger;
+    private readonly ILogger<AuditIndexesService> _logger;
 
     public AuditIndexesService(
         Func<IServiceProvider, IMongoDatabase> database,
         IServiceProvider services,
         Microsoft.Extensions.Options.IOptions<MongoDbAuditOptions> options,
-        Microsoft.Extensions.Logging.ILogger<AuditIndexesService> logger)
+        ILogger<AuditIndexesService> logger)
     {
         _database = database;
         _services = services;
@@ -239,10 +239,10 @@ internal sealed class AuditIndexesService : Microsoft.Extensions.Hosting.IHosted
             // The records index goes first; if it throws, the details indexes are not attempted on
             // this start.
             await AuditIndexes.EnsureAsync(
-                db.GetCollection<MongoDB.Bson.BsonDocument>(_options.Value.CollectionName),
+                db.GetCollection<BsonDocument>(_options.Value.CollectionName),
                 cancellationToken);
             await AuditIndexes.EnsureDetailsAsync(
-                db.GetCollection<MongoDB.Bson.BsonDocument>(_options.Value.DetailsCollectionName),
+                db.GetCollection<BsonDocument>(_options.Value.DetailsCollectionName),
                 cancellationToken);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -1,6 +1,5 @@
 using Misadex.Application.People;
 using Misadex.Application.Security;
-using Misadex.Infrastructure.MongoDb.Persistence;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Microsoft.Extensions.Options;
